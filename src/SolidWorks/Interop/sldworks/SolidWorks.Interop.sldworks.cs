@@ -1,0 +1,41 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace SolidWorks.Interop.sldworks
+{
+    /// <summary>
+    /// A local interop type that carries the type-library identity. The runtime treats it as the
+    /// same type as the host's own definition.
+    /// </summary>
+    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DSldWorksEvents_ActiveDocChangeNotifyEventHandler")]
+    public delegate int DSldWorksEvents_ActiveDocChangeNotifyEventHandler();
+
+    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler")]
+    public delegate int DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler();
+
+    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DSldWorksEvents_FileOpenPostNotifyEventHandler")]
+    public delegate int DSldWorksEvents_FileOpenPostNotifyEventHandler([MarshalAs(UnmanagedType.BStr)] string FileName);
+
+    /// <summary>
+    /// Only the members declared here can be called on this local copy. The DispIds must match the
+    /// host's interface.
+    /// </summary>
+    [ComImport]
+    [Guid("F61069CF-2E42-4AC4-A517-6A95B79E45EE")]
+    [TypeIdentifier]
+    public interface ICommandManager
+    {
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [DispId(2)]
+        bool RemoveCommandGroup([In] int UserID);
+
+        /// <summary>
+        /// Errors is passed by ref, so the host can report the creation result through it.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        [DispId(14)]
+        CommandGroup CreateCommandGroup2([In] int UserID, [In][MarshalAs(UnmanagedType.BStr)] string Title, [In][MarshalAs(UnmanagedType.BStr)] string ToolTip, [In][MarshalAs(UnmanagedType.BStr)] string Hint, [In] int Position, [In] bool IgnorePreviousVersion, [In][Out] ref int Errors);
+    }
+}
