@@ -5,16 +5,13 @@ using System.Runtime.InteropServices;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>
-    /// A local interop type that carries the type-library identity. The runtime treats it as the
-    /// same type as the host's own definition.
+    /// A local interop type, compiled into the add-in assembly. The host names it through this
+    /// assembly; it is not matched with another copy by type identity.
     /// </summary>
-    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DSldWorksEvents_ActiveDocChangeNotifyEventHandler")]
     public delegate int DSldWorksEvents_ActiveDocChangeNotifyEventHandler();
 
-    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler")]
     public delegate int DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler();
 
-    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DSldWorksEvents_FileOpenPostNotifyEventHandler")]
     public delegate int DSldWorksEvents_FileOpenPostNotifyEventHandler([MarshalAs(UnmanagedType.BStr)] string FileName);
 
     /// <summary>
@@ -23,7 +20,6 @@ namespace SolidWorks.Interop.sldworks
     /// </summary>
     [ComImport]
     [Guid("F61069CF-2E42-4AC4-A517-6A95B79E45EE")]
-    [TypeIdentifier]
     public interface ICommandManager
     {
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
