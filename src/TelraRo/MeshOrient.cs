@@ -28,8 +28,8 @@ namespace TelraRo
             {
                 byte[] data = File.ReadAllBytes(path);
                 byte[] rotated = format == "3mf" ? RotateThreeMf(data) : RotateBinaryStl(data);
-                // The file is only rewritten when the rotation produced new bytes. Binary STL is
-                // changed in the same array, so it returns the same reference.
+                // The file is only rewritten when the rotation produced new bytes. A file that is
+                // left as it is comes back as the same reference.
                 if (!ReferenceEquals(rotated, data)) File.WriteAllBytes(path, rotated);
             }
             catch { /* leave the file exactly as SolidWorks wrote it */ }
@@ -49,6 +49,7 @@ namespace TelraRo
             // usually fails this size check and is left untouched.
             long expected = 84L + (long)count * 50;
             if (stl.Length < expected) return stl;
+            stl = (byte[])stl.Clone();
 
             int offset = 84;
             for (uint t = 0; t < count; t++)
