@@ -9,7 +9,7 @@ using Xunit;
 namespace EvsaVio.Tests
 {
     /// <summary>Sign-in, the stored sign-in, log-out, Send and the kept preferences, against the service stand-in.</summary>
-    public class AccountTests
+    public class AccountTests : ServiceTests
     {
         private static bool SignedInAs(Session s) => s.Find<Label>("Signed in as Demo User") != null;
 

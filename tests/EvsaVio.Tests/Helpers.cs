@@ -38,6 +38,9 @@ namespace EvsaVio.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
         }
 
+        /// <summary>Starts it, if it has not started yet.</summary>
+        public static void Start() { }
+
         public static string SettingsFolder => Path.Combine(Folder, "config", "EvsaVio");
 
         /// <summary>Runs an action that opens the sign-in page, and plays the browser for it.</summary>
@@ -69,6 +72,15 @@ namespace EvsaVio.Tests
             Directory.GetFiles(Server.ModelsFolder, "*", SearchOption.AllDirectories).ToList();
     }
 
+    /// <summary>
+    /// Tests that use the service or the settings: the service starts first, so that no test
+    /// reaches the user's own settings.
+    /// </summary>
+    public abstract class ServiceTests
+    {
+        protected ServiceTests() { Service.Start(); }
+    }
+
     /// <summary>The SolidWorks stand-in's window with example models open and, if asked, the add-in loaded.</summary>
     internal sealed class Session : IDisposable
     {
@@ -76,7 +88,6 @@ namespace EvsaVio.Tests
 
         public Session(bool withAddin, params string[] models)
         {
-            _ = Service.Server;
             Window.Show();
             foreach (string model in models) Window.OpenDocument(Model(model));
             if (!withAddin) return;

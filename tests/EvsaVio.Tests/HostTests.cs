@@ -8,7 +8,7 @@ using Xunit;
 namespace EvsaVio.Tests
 {
     /// <summary>Registration, loading, the command and the pane, in the SolidWorks stand-in.</summary>
-    public class HostTests
+    public class HostTests : ServiceTests
     {
         [Fact]
         public void RegasmWritesTheKeysAndUnregisterRemovesThem()
@@ -80,6 +80,7 @@ namespace EvsaVio.Tests
                 s.Window.Activate(s.Doc("Frame.SLDASM"));
                 Assert.Equal("Components", s.Find<Label>("Components").Text);
                 Assert.Equal(new[] { "Plate-1", "Bracket-1", "Pin-1" }, objects.Items.Cast<string>());
+                Assert.Equal(new[] { "Plate-1", "Bracket-1", "Pin-1" }, objects.CheckedItems.Cast<string>());
 
                 s.Window.Activate(s.Doc("Bracket.SLDPRT"));
                 Assert.Equal("Tall", config.SelectedItem);
