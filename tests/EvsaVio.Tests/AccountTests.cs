@@ -13,6 +13,15 @@ namespace EvsaVio.Tests
     {
         private static bool SignedInAs(Session s) => s.Find<Label>("Signed in as Demo User") != null;
 
+        /// <summary>A pane opened with a stored sign-in, once it has been checked.</summary>
+        private static Session SignedInSession()
+        {
+            Service.SignIn();
+            var s = new Session(true, "Bracket.SLDPRT");
+            Session.WaitFor(() => SignedInAs(s), "the stored sign-in");
+            return s;
+        }
+
         [Fact]
         public void LogInThroughTheBrowserSignsIn()
         {
@@ -48,10 +57,8 @@ namespace EvsaVio.Tests
         [Fact]
         public void LogOutClearsTheSignIn()
         {
-            Service.SignIn();
-            using (var s = new Session(true, "Bracket.SLDPRT"))
+            using (Session s = SignedInSession())
             {
-                Session.WaitFor(() => SignedInAs(s), "the stored sign-in");
                 s.Find<Button>("Log out").PerformClick();
 
                 Assert.NotNull(s.Find<Label>("Not signed in"));
@@ -63,10 +70,8 @@ namespace EvsaVio.Tests
         [Fact]
         public void SendUploadsTheRotatedExport()
         {
-            Service.SignIn();
-            using (var s = new Session(true, "Bracket.SLDPRT"))
+            using (Session s = SignedInSession())
             {
-                Session.WaitFor(() => SignedInAs(s), "the stored sign-in");
                 var before = Service.Uploads();
                 var tempBefore = Directory.GetDirectories(Path.GetTempPath(), "evsavio_*");
 
@@ -88,10 +93,8 @@ namespace EvsaVio.Tests
         [Fact]
         public void ExportChoicesAreKeptForTheNextPane()
         {
-            Service.SignIn();
-            using (var s = new Session(true, "Bracket.SLDPRT"))
+            using (Session s = SignedInSession())
             {
-                Session.WaitFor(() => SignedInAs(s), "the stored sign-in");
                 var before = Service.Uploads();
                 s.Nth<ComboBox>(0).SelectedItem = "3MF";
                 s.Nth<ComboBox>(2).SelectedItem = "Custom";
