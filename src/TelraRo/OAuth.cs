@@ -133,7 +133,7 @@ namespace TelraRo
             return new AuthResult { Success = false, Error = error };
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

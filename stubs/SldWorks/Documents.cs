@@ -50,7 +50,7 @@ namespace SolidWorksStandIn
         public readonly List<Solid> Solids = new List<Solid>();
     }
 
-    public class Selection : SelectData
+    public class SelectionData : SelectData
     {
     }
 
@@ -144,7 +144,7 @@ namespace SolidWorksStandIn
 
         // ConfigurationManager, SelectionMgr
         public Configuration ActiveConfiguration => Active;
-        public SelectData CreateSelectData() => new Selection();
+        public SelectData CreateSelectData() => new SelectionData();
 
         // ModelDocExtension
         public bool SaveAs(string name, int version, int options, object exportData, ref int errors, ref int warnings)

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -28,11 +27,7 @@ namespace EvsaVio.Tests
 
         static Service()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Server = new EvsaVioServer.Server(port, Path.Combine(Folder, "service"), 3600);
+            Server = new EvsaVioServer.Server(OAuth.FreePort(), Path.Combine(Folder, "service"), 3600);
             Server.Start();
             Environment.SetEnvironmentVariable("EVSAVIO_URL", Server.Url);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
