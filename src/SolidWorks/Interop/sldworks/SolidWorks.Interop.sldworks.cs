@@ -15,11 +15,13 @@ namespace SolidWorks.Interop.sldworks
     public delegate int DSldWorksEvents_FileOpenPostNotifyEventHandler([MarshalAs(UnmanagedType.BStr)] string FileName);
 
     /// <summary>
-    /// Only the members declared here can be called on this local copy. The DispIds must match the
+    /// Only the members declared here can be called on this local copy. Calls go through IDispatch by
+    /// DispId, so the host's members left out don't shift them, and the DispIds must match the
     /// host's interface.
     /// </summary>
     [ComImport]
     [Guid("F61069CF-2E42-4AC4-A517-6A95B79E45EE")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface ICommandManager
     {
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
