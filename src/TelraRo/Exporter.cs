@@ -428,8 +428,9 @@ namespace TelraRo
             app.SetUserPreferenceToggle((int)swUserPreferenceToggle_e.swSTLComponentsIntoOneFile, true);
             app.SetUserPreferenceIntegerValue((int)swUserPreferenceIntegerValue_e.swExportStlUnits, StlUnitsMillimeters);
 
-            // "custom" starts from the Fine preset, and the tolerances below then override it.
-            var quality = opts.Quality == "coarse" ? swSTLQuality_e.swSTLQuality_Coarse : swSTLQuality_e.swSTLQuality_Fine;
+            // "custom" selects the Custom setting, which uses the tolerances below.
+            var quality = opts.Quality == "coarse" ? swSTLQuality_e.swSTLQuality_Coarse
+                : opts.Quality == "custom" ? swSTLQuality_e.swSTLQuality_Custom : swSTLQuality_e.swSTLQuality_Fine;
             app.SetUserPreferenceIntegerValue((int)swUserPreferenceIntegerValue_e.swSTLQuality, (int)quality);
 
             if (opts.Quality == "custom")

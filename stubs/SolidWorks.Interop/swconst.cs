@@ -29,5 +29,5 @@ namespace SolidWorks.Interop.swconst
 
     public enum swUserPreferenceDoubleValue_e { swSTLDeviation = 1, swSTLAngleTolerance }
 
-    public enum swSTLQuality_e { swSTLQuality_Coarse = 0, swSTLQuality_Fine = 1 }
+    public enum swSTLQuality_e { swSTLQuality_Coarse = 0, swSTLQuality_Fine = 1, swSTLQuality_Custom = 2 }
 }

@@ -52,8 +52,8 @@ namespace EvsaVio.Tests
                 var result = Exporter.Export(app, new ExportOptions { Quality = "custom", DeviationMm = 0.01, AngleDeg = 5 });
 
                 Assert.Equal(new[] { "Bracket.stl" }, Names(result));
-                // Written in binary with the custom tolerance in metres, then turned (x, y, z) -> (x, -z, y).
-                Assert.Contains("deviation 1E-05", File.ReadAllText(result.Files[0]).Substring(0, 80));
+                // Written in binary with the Custom quality and its tolerance in metres, then turned (x, y, z) -> (x, -z, y).
+                Assert.Contains("quality 2 deviation 1E-05", File.ReadAllText(result.Files[0]).Substring(0, 80));
                 Assert.Equal(new float[] { 0, -38, 0, 60, 0, 40 }, Mesh.Bounds(Mesh.StlVertices(result.Files[0])));
                 Assert.False(app.GetUserPreferenceToggle((int)swUserPreferenceToggle_e.swSTLBinaryFormat));
                 Assert.Equal(7, app.GetUserPreferenceIntegerValue((int)swUserPreferenceIntegerValue_e.swSTLQuality));
