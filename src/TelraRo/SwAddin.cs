@@ -278,9 +278,10 @@ namespace TelraRo
         {
             if (_control != null)
             {
-                // Each call is guarded on its own, so a failing refresh still lets the focus call
-                // run.
+                // Each call is guarded on its own, so a failing refresh still lets the pane be
+                // shown and focused.
                 try { _control.RefreshFromHost(); } catch { }
+                try { _view.ShowView(); } catch { }
                 try { _control.Focus(); } catch { }
             }
         }

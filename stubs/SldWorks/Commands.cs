@@ -152,6 +152,12 @@ namespace SolidWorksStandIn
             return control;
         }
 
+        public bool ShowView()
+        {
+            _app.Panes.SelectedTab = Page;
+            return true;
+        }
+
         public bool DeleteView()
         {
             _app.Panes.TabPages.Remove(Page);

@@ -104,6 +104,7 @@ namespace SolidWorks.Interop.sldworks
     public interface ITaskpaneView
     {
         object AddControl(string ProgId, string LicenseKey);
+        bool ShowView();
         bool DeleteView();
     }
 }

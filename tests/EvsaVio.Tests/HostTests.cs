@@ -48,10 +48,16 @@ namespace EvsaVio.Tests
         }
 
         [Fact]
-        public void TheCommandIsGreyedOutWithoutAPartOrAssembly()
+        public void TheCommandBringsThePaneForwardAndIsGreyedOutWithoutAPartOrAssembly()
         {
             using (var s = new Session(true, "Bracket.SLDDRW", "Frame.SLDASM", "Bracket.SLDPRT"))
             {
+                var other = new TabPage("Other");
+                s.Window.Panes.TabPages.Add(other);
+                s.Window.Panes.SelectedTab = other;
+                s.Command.PerformClick();
+                Assert.Equal("EvsaVio", s.Window.Panes.SelectedTab.Text);
+
                 Assert.True(s.Command.Enabled);
                 s.Window.Activate(s.Doc("Frame.SLDASM"));
                 Assert.True(s.Command.Enabled);
