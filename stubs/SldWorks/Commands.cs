@@ -132,7 +132,7 @@ namespace SolidWorksStandIn
             _app = app;
             Page = new TabPage(toolTip);
             app.Panes.TabPages.Add(Page);
-            app.Panes.SelectedTab = Page;
+            ShowView();
         }
 
         /// <summary>
