@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using SwConst = SolidWorks.Interop.swconst;
 
 namespace TelraRo
 {
@@ -170,10 +169,10 @@ namespace TelraRo
                 -1,
                 "Open the EvsaVio panel to export this model",
                 AddinTitle,
-                MainItemId,
+                0,
                 "ShowPanel",
                 "EnablePanel",
-                0,
+                MainItemId,
                 (int)(swCommandItemType_e.swMenuItem | swCommandItemType_e.swToolbarItem));
 
             cmdGroup.HasToolbar = true;
@@ -192,8 +191,8 @@ namespace TelraRo
 
         private int OnActiveDocChange()       { if (_taskpane != null) _taskpane.Refresh(); return 0; }
         /// <summary>
-        /// SolidWorks event handlers return 0 here. These handlers are not attached by any code in
-        /// this file.
+        /// SolidWorks event handlers return 0 here. AttachEvents hooks these handlers to the
+        /// SolidWorks events.
         /// </summary>
         private int OnActiveModelDocChange()  { if (_taskpane != null) _taskpane.Refresh(); return 0; }
         private int OnFileOpenPost(string fileName) { if (_taskpane != null) _taskpane.Refresh(); return 0; }
@@ -224,10 +223,10 @@ namespace TelraRo
             string dir = AddinDir();
             // Only the sizes in this list are looked for, and any missing file is skipped.
             int[] sizes = { 20, 32, 40, 64, 96, 128 };
-            var list = new System.Collections.Generic.List<string>();
-            foreach (int sizeInt in sizes)
+            var list = new List<string>();
+            foreach (int size in sizes)
             {
-                string path = Path.Combine(dir, "Resources", prefix + sizeInt + ".png");
+                string path = Path.Combine(dir, "Resources", prefix + size + ".png");
                 if (File.Exists(path)) list.Add(path);
             }
             // This returns null when no icon files exist, so the group keeps its default icons.
