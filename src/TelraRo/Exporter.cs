@@ -243,13 +243,13 @@ namespace TelraRo
             // One file per object: walk all names, but if the user pre-picked some,
             // only export the picked ones.
             var names = ObjectNames(model, isPart);
-            foreach (string maybeName in names)
+            foreach (string name in names)
             {
                 // Picked names that don't match any current object are silently skipped. Such
                 // names can come from a panel snapshot taken before a configuration switch.
-                if (pickedSome && !selected.Contains(maybeName)) continue;
+                if (pickedSome && !selected.Contains(name)) continue;
 
-                var keepSet = new HashSet<string> { maybeName };
+                var keepSet = new HashSet<string> { name };
                 // Each object is saved with only itself visible. The restore runs in finally, so
                 // the next object starts from the user's original visibility.
                 Action restore = HideEverythingExcept(model, isPart, keepSet);
@@ -257,7 +257,7 @@ namespace TelraRo
                 try
                 {
                     // Strip any "@Assembly" decoration from the name for the file.
-                    string leaf = LeafName(maybeName);
+                    string leaf = LeafName(name);
                     // Two objects whose cleaned names are the same, such as "a b" and "a_b", get
                     // the suffixes _1, _2 and so on from UniquePath.
                     string path = UniquePath(result.TempDir, SafeName(leaf, "object") + configTag, ext, result.Files);
@@ -383,9 +383,9 @@ namespace TelraRo
             int errors = 0, warnings = 0;
             // The Copy option writes the mesh without making it the document's file. The Silent
             // option suppresses dialogs during automated export.
-            int silent = (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy);
+            int options = (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy);
             bool ok = model.Extension.SaveAs(path, (int)swSaveAsVersion_e.swSaveAsCurrentVersion,
-                silent, null, ref errors, ref warnings);
+                options, null, ref errors, ref warnings);
             // SaveAs can report success without writing anything, so the file's existence is
             // checked as well.
             if (!ok || !File.Exists(path))
