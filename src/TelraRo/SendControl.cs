@@ -497,15 +497,13 @@ namespace TelraRo
                         }
                     }
                 }
-                bool okFinal = ok;
-                string nameFinal = name ?? "";
                 // Both outcomes are applied on the UI thread. On failure the stored tokens are
                 // cleared, so the user is asked to sign in again.
                 BeginInvoke((Action)(() =>
                 {
-                    if (okFinal)
+                    if (ok)
                     {
-                        _userName = nameFinal;
+                        _userName = name ?? "";
                     }
                     else
                     {
@@ -619,8 +617,6 @@ namespace TelraRo
                 }
                 catch (Exception e) { error = e.Message; }
 
-                var finalError = error;
-                var finalUploaded = uploaded;
                 // A single file opens its own model page. Several files open the general panel,
                 // since importUrl holds only the last file.
                 var openUrl = export.Files.Count == 1 ? importUrl : ApiClient.MakePanelUrl();
@@ -632,10 +628,10 @@ namespace TelraRo
                     // The temporary export files are deleted on success and on failure alike, and
                     // only after the upload thread has finished reading them.
                     CleanupTemp(export);
-                    if (finalError != null) { SetStatus("Upload failed: " + finalError, true); return; }
+                    if (error != null) { SetStatus("Upload failed: " + error, true); return; }
 
-                    SetStatus(finalUploaded > 1
-                        ? "Uploaded " + finalUploaded + " files — opening EvsaVio."
+                    SetStatus(uploaded > 1
+                        ? "Uploaded " + uploaded + " files — opening EvsaVio."
                         : "Upload complete — opening EvsaVio.", false);
                     OpenBrowser(openUrl);
                 }));
@@ -729,7 +725,7 @@ namespace TelraRo
         {
             object v;
             // Only a real bool counts. Strings such as "true" read as false.
-            if (p.TryGetValue(key, out v) && v is bool) return (bool)v;
+            if (p.TryGetValue(key, out v) && v is bool b) return b;
             return false;
         }
 
